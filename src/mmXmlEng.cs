@@ -433,7 +433,7 @@ namespace mm50PlgHgSheets
                 return elements;
             }
 
-            internal XmlElement CreateElement(XmlDocument doc, DataRow row, string entryCode, string defaultValue = "", bool defMode = false)
+            internal XmlElement CreateElement(XmlDocument doc, DataRow row, string entryCode, string defaultValue = "", bool defMode = false, bool bPrefix = false)
             {
                 var rec = entryDic[entryCode];
                 var data = row == null ? null : row[rec[DB_FIELD]];
