@@ -157,6 +157,7 @@ namespace mm50PlgHgSheets
             Dictionary<string, string> pIxFolderDic = new Dictionary<string, string>();
 
             string mmJissiKikan = GetJissiKikan();
+            string mmJissiKikanName = GetJissiKikan(1);
 
             mmHgEng報告データ作成 mmEngHg = new mmHgEng報告データ作成() {
                 mm健診年度 = mm健診年度,
@@ -243,7 +244,7 @@ namespace mm50PlgHgSheets
                 // same document.
                 XmlElement clinicalDocument = CreateHeader(code);
                 //受信者：代表者の組織（※行政機関）
-                XmlElement rep = CreateRepresentedOrganization(mmJissiKikan, mmJissiKikan, true);
+                XmlElement rep = CreateRepresentedOrganization(mmJissiKikan, mmJissiKikanName, true);
 
                 AppendChild(clinicalDocument, CreateRecodeTarget(infoDic));
                 // rep is cloned for each use, because a node can have only one parent. Appending
