@@ -156,8 +156,7 @@ namespace mm50PlgHgSheets
             Dictionary<string, int> pIxSeqDic = new Dictionary<string, int>();
             Dictionary<string, string> pIxFolderDic = new Dictionary<string, string>();
 
-            string mmJissiKikan = GetJissiKikan();
-            string mmJissiKikanName = GetJissiKikan(1);
+            string mmJissiKikan = GetJissiKikan(out string mmJissiKikanName);
 
             mmHgEng報告データ作成 mmEngHg = new mmHgEng報告データ作成() {
                 mm健診年度 = mm健診年度,

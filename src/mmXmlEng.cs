@@ -67,10 +67,10 @@ namespace mm50PlgHgSheets
         /// <summary>
         /// 実施機関の取得
         /// </summary>
-        protected string GetJissiKikan(int col = 0)
+        protected string GetJissiKikan(out string jissiKikanName)
         {
-            // Returns column col (0 the institution number, 1 its name) of the first row. If no
-            // row matches, the query throws.
+            // Returns the institution number of the first row, and its name through
+            // jissiKikanName. If no row matches, the query throws.
             string sql = "";
             sql =
             @"select
@@ -84,7 +84,9 @@ namespace mm50PlgHgSheets
             // Single quotes in the insurer name are doubled so that the name stays inside its SQL
             // string literal. A null name becomes empty.
             sql = sql.Replace("%保険者名%", (mm保険者名 ?? "").Replace("'", "''"));
-            return mm50simple.mm40Database.doSqlQuery(sql).Rows[0][col].ToString();
+            DataRow row = mm50simple.mm40Database.doSqlQuery(sql).Rows[0];
+            jissiKikanName = row[1].ToString();
+            return row[0].ToString();
         }
 
         /// <summary>
