@@ -90,13 +90,13 @@ namespace mm50PlgHgSheets
 
         /// <summary>
         /// seq is zero-based and the file name is one-based. For example, seq 0, institution "123"
-        /// on 2024-04-01 gives g000000012320240401 02 000001.xml, without the space. The date is
-        /// the current clock, not createDate.
+        /// created on 2024-04-01 gives g000000012320240401 02 000001.xml, without the space. The
+        /// date is createDate, as in the index.
         /// </summary>
         protected string GetXmlFileName(int seq, string kikanId)
         {
             // g{10桁の機関番号}{8桁の作成日:yyyyMMdd}02{6桁（6桁の連番）}.xml
-            return string.Format("g{0}{1:yyyyMMdd}02{2:D6}.xml", kikanId.PadLeft(10, '0'), DateTime.Now, seq + 1);
+            return string.Format("g{0}{1:yyyyMMdd}02{2:D6}.xml", kikanId.PadLeft(10, '0'), createDate, seq + 1);
         }
 
         /// <summary>

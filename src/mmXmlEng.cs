@@ -168,11 +168,11 @@ namespace mm50PlgHgSheets
         /// <returns></returns>
         protected string GetXmlFolderName(string kikanId, System.Collections.Generic.Dictionary<string, object> infoDic)
         {
-            // For example, kikanId "K1", insurer "00123456", on 2024-04-01 with count 3 gives
+            // For example, kikanId "K1", insurer "00123456", created on 2024-04-01 with count 3 gives
             // "K1_00123456_202404013_2". The count is written with no separator or padding, right
             // after the date.
             var fmt = "{0}_{1}_{2:yyyyMMdd}{3}_2";
-            return string.Format(fmt, kikanId, ConvHokenNo(infoDic, mmKikanNo), DateTime.Now, mmCreateCount);
+            return string.Format(fmt, kikanId, ConvHokenNo(infoDic, mmKikanNo), createDate, mmCreateCount);
         }
 
         protected bool CheckRequired(Dictionary<string, object> infoDic, DataRow row, string fdName,

@@ -43,6 +43,15 @@ namespace mm50PlgHgSheets.Tests
             string folder2 = Path.Combine(XmlDir, $"1310000009_06130020_{today}0_2");
             Assert.Single(Directory.GetFiles(Path.Combine(folder2, "data")));
             Assert.Equal("1", Elements(XDocument.Load(Path.Combine(folder2, "su08_V08.xml")), "totalSubjectCount")[0].Attribute("value").Value);
+
+            // 作成日を決めたときは、フォルダとファイルの名前も目次と同じ作成日にする
+            Directory.Delete(outDir, true);
+            new mmHgXmlEng { mmActive団体 = new mm団体 { id = 901, 出力先フォルダ = outDir }, mmFromDate = new DateTime(2024, 4, 1),
+                mmToDate = new DateTime(2025, 3, 31), mm指導機関ID = 1, createDate = new DateTime(2020, 1, 2) }.doCreate(outDir + @"\xml\");
+            folder = Path.Combine(XmlDir, "1310000009_06130012_202001020_2");
+            Assert.Equal(new[] { "g13100000092020010202000001.xml", "g13100000092020010202000002.xml" },
+                Directory.GetFiles(Path.Combine(folder, "data")).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal("20200102", Elements(XDocument.Load(Path.Combine(folder, "ix08_V08.xml")), "creationTime")[0].Attribute("value").Value);
         }
 
         [Fact]

@@ -71,6 +71,11 @@ namespace mm50PlgHgSheets.Tests
             org = Elements(Doc("１００１"), "representedOrganization")[0];
             Assert.Equal("1310000008", Elements(org, "id")[0].Attribute("extension").Value);
             Assert.Equal("テスト指導機関", Elements(org, "name")[0].Value);
+
+            // 保険者名の \ も SQL Server と同じく、ただの文字として名前に残る
+            Directory.Delete(outDir, true);
+            Run("Shokai", "2024/04/01", "2025/03/31", "1", @"テスト\健保");
+            Assert.Equal("テスト＼健保", Elements(Elements(Doc("１００１"), "representedOrganization")[0], "name")[0].Value);
         }
     }
 }
