@@ -546,8 +546,9 @@ namespace mm50PlgHgSheets
             AppendChild(patient, name);
             AppendChild(patient, CreateCodeSystem(infoDic["tmp_性別"].ToString(), "1.2.392.200119.6.1104", "administrativeGenderCode"));
             XmlElement birthTime = doc.CreateElement("birthTime");
-            // A direct cast: a DBNull birth date throws.
-            birthTime.SetAttribute("value", ((DateTime)infoDic["tmp_生年月日"]).ToString("yyyyMMdd"));
+            // A missing birth date is left out of value, and CheckData logs it.
+            if (!infoDic["tmp_生年月日"].ToString().Equals(""))
+                birthTime.SetAttribute("value", ((DateTime)infoDic["tmp_生年月日"]).ToString("yyyyMMdd"));
             AppendChild(patient, birthTime);
             AppendChild(patientRole, patient);
 
