@@ -245,7 +245,7 @@ namespace mm50PlgHgSheets
                 //受信者：代表者の組織（※行政機関）
                 XmlElement rep = CreateRepresentedOrganization(mmJissiKikan, mmJissiKikanName, true);
 
-                AppendChild(clinicalDocument, CreateRecodeTarget(infoDic));
+                AppendChild(clinicalDocument, CreateRecordTarget(infoDic));
                 // rep is cloned for each use, because a node can have only one parent. Appending
                 // the same node twice would move it out of the author element.
                 AppendChild(clinicalDocument, CreateAuthor(rep.CloneNode(true)));
@@ -521,7 +521,7 @@ namespace mm50PlgHgSheets
         /// The elements are added in a fixed order: ids, address, then patient. Schema validation
         /// may depend on this order.
         /// </summary>
-        private XmlElement CreateRecodeTarget(Dictionary<string,object> infoDic)
+        private XmlElement CreateRecordTarget(Dictionary<string,object> infoDic)
         {
             XmlElement recordTarget = doc.CreateElement("recordTarget");
             XmlElement patientRole = doc.CreateElement("patientRole");
@@ -601,10 +601,10 @@ namespace mm50PlgHgSheets
         /// </summary>
         private XmlElement CreateParticipant(Dictionary<string, object> infoDic, bool jushin = true)
         {
-            XmlElement particpant = doc.CreateElement("participant");
-            particpant.SetAttribute("typeCode", "HLD");
+            XmlElement participant = doc.CreateElement("participant");
+            participant.SetAttribute("typeCode", "HLD");
 
-            AppendChild(particpant, CreateCodeSystem((jushin) ? "1" : "2", "1.2.392.200119.6.208", "functionCode"));
+            AppendChild(participant, CreateCodeSystem((jushin) ? "1" : "2", "1.2.392.200119.6.208", "functionCode"));
 
             // The expiry time is written only when the value is present. An empty value, including
             // DBNull, is skipped rather than cast.
@@ -614,7 +614,7 @@ namespace mm50PlgHgSheets
                 XmlElement high = doc.CreateElement("high");
                 high.SetAttribute("value", ((DateTime)infoDic["tmp_受診券有効期限"]).ToString("yyyyMMdd"));
                 AppendChild(time, high);
-                AppendChild(particpant, time, "受診券有効期限");
+                AppendChild(participant, time, "受診券有効期限");
             }
 
             XmlElement associatedEntity = doc.CreateElement("associatedEntity");
@@ -630,9 +630,9 @@ namespace mm50PlgHgSheets
             AppendChild(scopingOrganization, CreateID(ConvHokenNo(infoDic), "1.2.392.200119.6.101"));
             AppendChild(associatedEntity, scopingOrganization);
 
-            AppendChild(particpant, associatedEntity, ((jushin) ? "受診券整理番号" : "利用券整理番号"));
+            AppendChild(participant, associatedEntity, ((jushin) ? "受診券整理番号" : "利用券整理番号"));
 
-            return particpant;
+            return participant;
         }
 
         private XmlElement CreateDocumentationOf(Dictionary<string, object> infoDic, XmlNode represented)

@@ -103,7 +103,7 @@ namespace mm50PlgHgSheets
         /// Writes the control (index) file. totalCount is written as totalRecordCount, the total
         /// number of files.
         /// </summary>
-        public int doCreate(string xmlPath, string motoKikanId, string sakiKiaknId, int totalCount)
+        public int doCreate(string xmlPath, string motoKikanId, string sakiKikanId, int totalCount)
         {
             doc = new XmlDocument();
             doc.AppendChild(doc.CreateXmlDeclaration("1.0", "UTF-8", null));
@@ -136,8 +136,8 @@ namespace mm50PlgHgSheets
             // 送付先機関
             XmlElement receiver = doc.CreateElement("receiver");
             // The receiver number is left-padded to 8 digits, for example "1234" becomes
-            // "00001234". A null sakiKiaknId throws here.
-            AppendChild(receiver, CreateID(sakiKiaknId.PadLeft(8, '0'), "1.2.392.200119.6.101", "id"));
+            // "00001234". A null sakiKikanId throws here.
+            AppendChild(receiver, CreateID(sakiKikanId.PadLeft(8, '0'), "1.2.392.200119.6.101", "id"));
             AppendChild(status, receiver, "送付先機関");
 
             // 実施区分:
