@@ -310,22 +310,22 @@ namespace mm50PlgHgSheets
 
                 //保健者別にフォルダにまとめる
 
-                string strSeq = ConvHokenNo(infoDic, mmKikanNo);
+                string hokenNo = ConvHokenNo(infoDic, mmKikanNo);
 
-                if (pIxSeqDic.ContainsKey(strSeq))
+                if (pIxSeqDic.ContainsKey(hokenNo))
                 {
-                    Seq = pIxSeqDic[strSeq];
+                    Seq = pIxSeqDic[hokenNo];
                 }
                 else
                 {
-                    pIxSeqDic[strSeq] = 0;
-                    pIxFolderDic[strSeq] = xmlPath + GetXmlFolderName(mmJissiKikan, infoDic) + @"\data\";
+                    pIxSeqDic[hokenNo] = 0;
+                    pIxFolderDic[hokenNo] = xmlPath + GetXmlFolderName(mmJissiKikan, infoDic) + @"\data\";
                 }
 
                 // After this, the stored count equals the number of files written for this
                 // insurer. It is passed on as the file count for the index and control files.
-                pIxSeqDic[strSeq] = Seq + 1;
-                string xmlFolder = pIxFolderDic[strSeq];
+                pIxSeqDic[hokenNo] = Seq + 1;
+                string xmlFolder = pIxFolderDic[hokenNo];
 
                 Directory.CreateDirectory(xmlFolder);
                 // A file with the same name is overwritten. Because the name includes today's
@@ -336,15 +336,15 @@ namespace mm50PlgHgSheets
             }
 
             // Runs once per insurer, after all person files are written, so the counts are final.
-            foreach (string strSeq in pIxSeqDic.Keys)
+            foreach (string hokenNo in pIxSeqDic.Keys)
             {
                 mmIxXmlEng mmIxEng = new mmIxXmlEng { createDate = createDate };
                 //健診ファイル目次作成
-                mmIxEng.doCreate(pIxFolderDic[strSeq], mmJissiKikan, strSeq, pIxSeqDic[strSeq]);
+                mmIxEng.doCreate(pIxFolderDic[hokenNo], mmJissiKikan, hokenNo, pIxSeqDic[hokenNo]);
 
                 //健診支払等審査委員会提出管理票ファイル作成(XML)
                 mmSuXmlEng mmSuEng = new mmSuXmlEng { createDate = createDate };
-                mmSuEng.doCreate(pIxFolderDic[strSeq], pIxSeqDic[strSeq]);
+                mmSuEng.doCreate(pIxFolderDic[hokenNo], pIxSeqDic[hokenNo]);
             }
 
             OnEnd?.Invoke(this, 0);
@@ -1065,9 +1065,9 @@ namespace mm50PlgHgSheets
 
         private DataTable GetShidoKikan()
         {
-            string sortSql = sql保健指導機関(mmActive団体);
+            string sql = sql保健指導機関(mmActive団体);
 
-            return mm40Database.doSqlQuery(sortSql);
+            return mm40Database.doSqlQuery(sql);
         }
 
         private XmlElement CreateEffectiveTime(DateTime effTime)
@@ -1080,21 +1080,21 @@ namespace mm50PlgHgSheets
         private XmlElement CreateCodeSystem(string code, string codeSystem, string elementName = "code")
         {
 
-            XmlElement representedCodeSystem = doc.CreateElement(elementName);
-            representedCodeSystem.SetAttribute("code", code);
+            XmlElement element = doc.CreateElement(elementName);
+            element.SetAttribute("code", code);
             if (!codeSystem.Equals(""))
             {
-                representedCodeSystem.SetAttribute("codeSystem", codeSystem);
+                element.SetAttribute("codeSystem", codeSystem);
             }
-            return representedCodeSystem;
+            return element;
         }
 
         private XmlElement CreateNullID(string code = "NI", string elementName = "id")
         {
 
-            XmlElement representedCodeSystem = doc.CreateElement(elementName);
-            representedCodeSystem.SetAttribute("nullFlavor", code);
-            return representedCodeSystem;
+            XmlElement element = doc.CreateElement(elementName);
+            element.SetAttribute("nullFlavor", code);
+            return element;
         }
 
 
