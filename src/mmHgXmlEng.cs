@@ -360,8 +360,7 @@ namespace mm50PlgHgSheets
         /// </summary>
         private List<string> GetFields()
         {
-            List<string> fields = new List<string>();
-            fields = COMMON_KEY_DIC.Keys.ToList<string>();
+            List<string> fields = COMMON_KEY_DIC.Keys.ToList<string>();
             fields.AddRange(COMMON_TMP_DIC.Keys.ToList<string>());
 
             return fields;
@@ -564,7 +563,7 @@ namespace mm50PlgHgSheets
         {
             XmlElement author = doc.CreateElement("author");
             XmlElement time = doc.CreateElement("time");
-            time.SetAttribute("value", (createDate).ToString("yyyyMMdd"));
+            time.SetAttribute("value", createDate.ToString("yyyyMMdd"));
             AppendChild(author, time);
 
             XmlElement assignedAuthor = doc.CreateElement("assignedAuthor");
@@ -645,7 +644,7 @@ namespace mm50PlgHgSheets
             AppendChild(serviceEvent, infoClassCode);
 
             //実施日
-            AppendChild(serviceEvent, CreateEffectiveTime(((DateTime)infoDic["tmp_実施日"])));
+            AppendChild(serviceEvent, CreateEffectiveTime((DateTime)infoDic["tmp_実施日"]));
 
             XmlElement performer = doc.CreateElement("performer");
             performer.SetAttribute("typeCode", "PRF");

@@ -71,8 +71,7 @@ namespace mm50PlgHgSheets
         {
             // Returns the institution number of the first row, and its name through
             // jissiKikanName. If no row matches, the query throws.
-            string sql = "";
-            sql =
+            string sql =
             @"select
                     番号 [実施機関番号],
                     case when title = '医療保険者' then '%保険者名%' else title end [実施機関名] 
@@ -514,8 +513,7 @@ namespace mm50PlgHgSheets
         /// <returns>SQL文字列</returns>
         internal static string sql保健指導機関(mm50simple.mm団体 dn)
         {
-            string sql = "";
-            sql =
+            string sql =
             @"select
                 [名称],
                 [郵便番号],
@@ -536,10 +534,9 @@ namespace mm50PlgHgSheets
         /// <returns>SQL文字列</returns>
         internal static string sqlExists提出機関番号Col(mm50simple.mm団体 dn)
         {
-            string sql = "";
             // sp_columns returns one row if the column exists and no rows if it does not. The
             // caller checks the row count.
-            sql = @"sp_columns %table%, @column_name = [提出機関番号]";
+            string sql = @"sp_columns %table%, @column_name = [提出機関番号]";
             sql = sql.Replace("%table%", $"[mm50_d{dn.id:D3}_保健指導機関]");
             return sql;
         }
@@ -551,10 +548,9 @@ namespace mm50PlgHgSheets
         /// <returns>SQL文字列</returns>
         internal static string sqlAdd提出機関番号(mm50simple.mm団体 dn)
         {
-            string sql = "";
             // Run this only after sqlExists提出機関番号Col finds no row. Otherwise ALTER fails because
             // the column already exists.
-            sql = @"alter table %table% add [提出機関番号] varchar(10)";
+            string sql = @"alter table %table% add [提出機関番号] varchar(10)";
             sql = sql.Replace("%table%", $"[mm50_d{dn.id:D3}_保健指導機関]");
             return sql;
         }

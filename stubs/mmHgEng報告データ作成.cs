@@ -96,8 +96,7 @@ namespace mm50simpleHg
 
         private string CreateSql(int shubetsu, string jissiDateCol, string[] cols, string addCol, string where)
         {
-            string sql = "";
-            sql =
+            string sql =
             @"select
                 ts.[中断日] [途中終了又は中断年月日]
                 %cols%
