@@ -257,8 +257,8 @@ namespace mm50PlgHgSheets
                 XmlElement component = doc.CreateElement("component");
                 XmlElement structuredBody = doc.CreateElement("structuredBody");
 
-                // Builders return null when their table is empty. The section is then presumably
-                // left out by AppendChild, with the label naming it.
+                // Builders return null when their table is empty. AppendChild then leaves the
+                // section out, with the label naming it.
                 AppendChild(structuredBody, CreateCDACommon(dt521), "CDAセクション（共通）");
                 AppendChild(structuredBody, CreateCDAShokai(dt521), "CDAセクション（初回面接実施情報）");
 
@@ -328,8 +328,8 @@ namespace mm50PlgHgSheets
                 string xmlFolder = pIxFolderDic[hokenNo];
 
                 Directory.CreateDirectory(xmlFolder);
-                // A file with the same name is overwritten. Because the name includes today's
-                // date, rerunning on the same day replaces the earlier files.
+                // A file with the same name is overwritten. Because the name includes createDate,
+                // rerunning with the same date replaces the earlier files.
                 doc.Save(xmlFolder + GetXmlFileName(Seq, mmJissiKikan));
 
                 OnProcess?.Invoke(this, xmlCount);
@@ -920,8 +920,8 @@ namespace mm50PlgHgSheets
 
         private XmlElement CreateCDAShukei(DataTable dt521, DataTable dt525, string tochuShuryoDate = "")
         {
-            // row525 may be null. The CreateElement overloads below that take "0" are given the
-            // null row and presumably fall back to their default value.
+            // row525 may be null. The CreateElement calls below that take "0" are then given the
+            // null row and write their default value.
             DataRow row525 = (dt525.Rows.Count > 0) ? dt525.Rows[0] : null;
 
             // The section is dropped only when there is no initial interview, no final evaluation,

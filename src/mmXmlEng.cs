@@ -50,7 +50,7 @@ namespace mm50PlgHgSheets
         public DateTime mmFromDate = new DateTime();
         public DateTime mmToDate = new DateTime();
         /// <summary>
-        /// CreteType and Shokai are used exactly as they are declared.
+        /// 作成区分
         /// </summary>
         public CreteType createType = CreteType.Shokai;
         /// <summary>
